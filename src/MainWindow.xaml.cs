@@ -146,8 +146,8 @@ namespace LanneRex
             {
                 using(var d=new WinForms.FolderBrowserDialog{Description="Localize a pasta do cliente completo que contém game.exe"})
                 {if(d.ShowDialog()!=WinForms.DialogResult.OK)throw new OperationCanceledException();
-                    settings.GameDirectory=Path.GetFullPath(d.SelectedPath);
-                    if(!File.Exists(Path.Combine(settings.GameDirectory,"game.exe")))throw new InvalidOperationException("A pasta selecionada não contém game.exe.");SaveSettings();}
+                    string picked=Path.GetFullPath(d.SelectedPath);
+                    if(!File.Exists(Path.Combine(picked,"game.exe")))throw new InvalidOperationException("A pasta selecionada não contém game.exe.");settings.GameDirectory=picked;SaveSettings();updater?.Dispose();updater=null;}
             }
             if(updater!=null)return;
             config=new LauncherConfiguration{Title="ZentatroPT",ManifestUrl=settings.ManifestUrl,GameExecutable="game.exe",GameArguments="auto",WebsiteUrl="https://game-portal.example/"};
