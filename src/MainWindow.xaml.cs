@@ -14,9 +14,6 @@ using System.Windows.Threading;
 using Launcher.Models;
 using Launcher.Services;
 using WinForms = System.Windows.Forms;
-using WpfMessageBox = System.Windows.MessageBox;
-using WpfOrientation = System.Windows.Controls.Orientation;
-using WpfTextBox = System.Windows.Controls.TextBox;
 
 namespace LanneRex
 {
