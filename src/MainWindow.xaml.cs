@@ -47,7 +47,6 @@ namespace LanneRex
         closing,
         refreshing,
         paused,
-        mediaReady,
         mediaFailed;
         private int gamePid;
         private string 
@@ -286,9 +285,8 @@ namespace LanneRex
         private void WriteQaState(string stage)
         {
             if(Array.IndexOf(args,"--qa")<0)return;
-            mediaReady=Film!=null&&Film.Frames>0;
             Directory.CreateDirectory(QaFolder);
-            File.WriteAllText(Path.Combine(QaFolder,stage+".json"),json.Serialize(new{phase,ready,busy,percent=Progress.Value,status=StatusText.Text,detail=DetailText.Text,root=settings.GameDirectory,version=VersionText.Text,server=OnlineText.Text,hero=heroIndex==0?"Lutador":"Pikeman",unsigned=0,mediaReady,mediaFailed=mediaFailed||Film!=null&&Film.Failed,mediaTime=Film!=null?Film.Time/1000.0:0.0,frames=Film!=null?Film.Frames:0L,branding=FindName("FolderButton")==null&&FindName("RootText")==null,width=ActualWidth,height=ActualHeight,resize=ResizeMode.ToString(),gamePid}));
+            File.WriteAllText(Path.Combine(QaFolder,stage+".json"),json.Serialize(new{phase,ready,busy,percent=Progress.Value,status=StatusText.Text,detail=DetailText.Text,root=settings.GameDirectory,version=VersionText.Text,server=OnlineText.Text,hero=heroIndex==0?"Lutador":"Pikeman",unsigned=0,mediaReady=Film!=null&&Film.Frames>0,mediaFailed=mediaFailed||Film!=null&&Film.Failed,mediaTime=Film!=null?Film.Time/1000.0:0.0,frames=Film!=null?Film.Frames:0L,branding=FindName("FolderButton")==null&&FindName("RootText")==null,width=ActualWidth,height=ActualHeight,resize=ResizeMode.ToString(),gamePid}));
         }
         private void Snapshot(string name)
         {
